@@ -1,0 +1,94 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace JaldaZo.RemoteLauncher.Tests
+{
+    // One class, so that no two tests share the data folder, or the display at once.
+    public class LauncherTests : IDisposable
+    {
+        private readonly string dataHome = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+
+        public LauncherTests()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(PidPath));
+        }
+
+        public void Dispose()
+        {
+            try { System.IO.Directory.Delete(dataHome, true); }
+            catch { /* a killed copy may still hold its files */ }
+        }
+
+        private string PidPath
+        {
+            get { return System.IO.Path.Combine(dataHome, "JaldaZoRemote", "launcher.pid"); }
+        }
+
+        private static string Base64Url(string text)
+        {
+            return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(text))
+                .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        }
+
+        // The program's real start, as the OS calls it.
+        private static Thread Start(string[] args)
+        {
+            Thread thread = new Thread(() => typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { args }));
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return thread;
+        }
+
+        // Returns the window's title and texts; whileOpen runs on its thread before it is closed.
+        private static string[] RunWindow(string[] args, Action whileOpen)
+        {
+            Thread thread = Start(args);
+            Form form = null;
+            for (int i = 0; i < 300 && (form == null || !form.IsHandleCreated); i++)
+            {
+                Thread.Sleep(50);
+                if (Application.OpenForms.Count > 0) form = Application.OpenForms[0];
+            }
+            string[] texts = null;
+            form.Invoke((MethodInvoker)delegate
+            {
+                texts = new string[] { form.Text, form.Controls[0].Text, form.Controls[1].Text };
+                whileOpen();
+                form.Close();
+            });
+            Assert.True(thread.Join(10000));
+            return texts;
+        }
+
+        [Fact]
+        public void StartShowsCodeAndCustomerAndKeepsOwnerRecordWhileOpen()
+        {
+            string recorded = null;
+            string[] texts = RunWindow(
+                new[] { "--code=https://support.example/entry?code=Ab3_dE-fGh1jKl2MnOp9Qr&x=1", "--customer=" + Base64Url("新创科技有限公司") },
+                delegate { recorded = System.IO.File.ReadAllText(PidPath); });
+            Assert.Equal(new[] { "新创远程 1.9.6", "客户：新创科技有限公司", "企业远程入口代码：Ab3_dE-fGh1jKl2MnOp9Qr" }, texts);
+            Assert.Equal(Process.GetCurrentProcess().Id.ToString(), recorded);
+            Assert.False(System.IO.File.Exists(PidPath));
+        }
+
+        // Each start also finds another process's id in launcher.pid on exit, as after a switch.
+        [Theory]
+        [InlineData("--code=short-code")]
+        [InlineData("--code=Ab3_dE-fGh1jKl2MnOp9Q!")]
+        [InlineData("--code=https://support.example/entry?x=Ab3_dE-fGh1jKl2MnOp9Qr")]
+        public void UnusableCodeAndCustomerShowNoneAndExitLeavesAnotherRecord(string codeArgument)
+        {
+            string[] texts = RunWindow(
+                new[] { codeArgument, "--customer=@@@" },
+                delegate { System.IO.File.WriteAllText(PidPath, "1"); });
+            Assert.Equal(new[] { "新创远程 1.9.6", "客户：", "未找到企业远程入口代码" }, texts);
+            Assert.Equal("1", System.IO.File.ReadAllText(PidPath));
+        }
+
+    }
+}
