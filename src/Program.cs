@@ -174,7 +174,7 @@ namespace JaldaZo.RemoteLauncher
             string fileName = System.IO.Path.GetFileNameWithoutExtension(Application.ExecutablePath);
             System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match(
                 fileName,
-                @"jaldazo-support-([A-Za-z0-9_-]{20,64})",
+                @"jaldazo-support-((?:(?!-customer-)[A-Za-z0-9_-]){20,64})",
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             return match.Success ? match.Groups[1].Value : "";
         }

@@ -64,6 +64,15 @@ namespace JaldaZo.RemoteLauncher.Tests
             return texts;
         }
 
+        private static Process StartProcess(string fileName, string arguments)
+        {
+            ProcessStartInfo startInfo = new ProcessStartInfo(fileName, arguments);
+            startInfo.UseShellExecute = false;
+            startInfo.RedirectStandardOutput = true;
+            startInfo.StandardOutputEncoding = System.Text.Encoding.UTF8;
+            return Process.Start(startInfo);
+        }
+
         [Fact]
         public void StartShowsCodeAndCustomerAndKeepsOwnerRecordWhileOpen()
         {
@@ -90,5 +99,29 @@ namespace JaldaZo.RemoteLauncher.Tests
             Assert.Equal("1", System.IO.File.ReadAllText(PidPath));
         }
 
+        [Fact]
+        public void RenamedCopyShowsCodeAndCustomerFromItsName()
+        {
+            string copy = System.IO.Path.Combine(dataHome, "jaldazo-support-Zx9-Yw8_Vu7Ts6Rq5Po4-customer-" + Base64Url("蓝湾物流") + ".exe");
+            System.IO.File.Copy(typeof(MainForm).Assembly.Location, copy);
+            Process launcher = StartProcess("mono", "\"" + copy + "\"");
+            try
+            {
+                // Windows of this process's own earlier tests may still be on the display.
+                string[] names = new string[0];
+                for (int i = 0; i < 100 && Array.IndexOf(names, "企业远程入口代码：Zx9-Yw8_Vu7Ts6Rq5Po4") < 0; i++)
+                {
+                    Thread.Sleep(200);
+                    Process xdotool = StartProcess("xdotool", "search --name . getwindowname %@");
+                    names = xdotool.StandardOutput.ReadToEnd().Split('\n');
+                }
+                Assert.Contains("企业远程入口代码：Zx9-Yw8_Vu7Ts6Rq5Po4", names);
+                Assert.Contains("客户：蓝湾物流", names);
+            }
+            finally
+            {
+                launcher.Kill();
+            }
+        }
     }
 }
