@@ -20,12 +20,14 @@ namespace JaldaZo.RemoteLauncher
             singleInstance = new Mutex(true, @"Local\JaldaZoRemoteLauncher", out createdNew);
             if (!createdNew)
             {
+                // 先关闭本进程的互斥体句柄，新启动的实例才能独占它。
+                singleInstance.Close();
                 // A second launch with no usable code just returns, leaving the running copy
                 // untouched.
                 if (code.Length > 0)
                 {
                     // 新的入口 code 不能直接传给旧实例，需关闭旧实例后以新 code 重新启动。
-                    RestartWithNewCode(code);
+                    RestartWithNewCode(code, customer);
                 }
                 return;
             }
@@ -94,7 +96,7 @@ namespace JaldaZo.RemoteLauncher
             }
         }
 
-        private static bool RestartWithNewCode(string code)
+        private static bool RestartWithNewCode(string code, string customer)
         {
             try
             {
@@ -103,7 +105,13 @@ namespace JaldaZo.RemoteLauncher
                 if (System.IO.File.Exists(OwnerProcessPath())
                     && int.TryParse(System.IO.File.ReadAllText(OwnerProcessPath()).Trim(), out recordedId))
                 {
-                    try { oldProcess = Process.GetProcessById(recordedId); }
+                    try
+                    {
+                        oldProcess = Process.GetProcessById(recordedId);
+                        // 记录写入之后才启动的进程只是复用了该进程号，不是旧实例。
+                        if (oldProcess.StartTime > System.IO.File.GetLastWriteTime(OwnerProcessPath()))
+                            oldProcess = null;
+                    }
                     catch { oldProcess = null; }
                 }
                 // 没有进程记录文件时，只能沿用窗口标题识别。
@@ -128,8 +136,6 @@ namespace JaldaZo.RemoteLauncher
                         }
                     }
                 }
-                // A recorded id may by now belong to an unrelated process, which would be closed
-                // as well.
                 if (oldProcess != null && !oldProcess.HasExited)
                 {
                     try { oldProcess.CloseMainWindow(); }
@@ -145,13 +151,10 @@ namespace JaldaZo.RemoteLauncher
                 }
                 ProcessStartInfo startInfo = new ProcessStartInfo();
                 startInfo.FileName = Application.ExecutablePath;
-                // Only the code is passed on; a customer name given to this copy is not forwarded
-                // to the restarted instance.
-                startInfo.Arguments = "--code=" + code;
+                startInfo.Arguments = "--code=" + code + " --customer=" + Convert.ToBase64String(
+                    System.Text.Encoding.UTF8.GetBytes(customer)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
                 startInfo.UseShellExecute = false;
                 startInfo.WorkingDirectory = System.IO.Path.GetDirectoryName(Application.ExecutablePath);
-                // This copy returns right after starting the new one and releases nothing, since
-                // it never owned the mutex.
                 Process.Start(startInfo);
                 return true;
             }

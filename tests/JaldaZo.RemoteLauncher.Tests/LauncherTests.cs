@@ -6,7 +6,7 @@ using Xunit;
 
 namespace JaldaZo.RemoteLauncher.Tests
 {
-    // One class, so that no two tests share the data folder, or the display at once.
+    // One class, so that no two tests share the data folder, the mutex or the display at once.
     public class LauncherTests : IDisposable
     {
         private readonly string dataHome = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"));
@@ -64,6 +64,17 @@ namespace JaldaZo.RemoteLauncher.Tests
             return texts;
         }
 
+        // A second launch, from a process that already holds the single-instance mutex.
+        private static void RunSecondLaunch(params string[] args)
+        {
+            bool created;
+            using (Mutex held = new Mutex(true, @"Local\JaldaZoRemoteLauncher", out created))
+            {
+                Assert.True(Start(args).Join(20000));
+                held.ReleaseMutex();
+            }
+        }
+
         private static Process StartProcess(string fileName, string arguments)
         {
             ProcessStartInfo startInfo = new ProcessStartInfo(fileName, arguments);
@@ -71,6 +82,20 @@ namespace JaldaZo.RemoteLauncher.Tests
             startInfo.RedirectStandardOutput = true;
             startInfo.StandardOutputEncoding = System.Text.Encoding.UTF8;
             return Process.Start(startInfo);
+        }
+
+        // Whether a process started with these arguments runs now, by its command line.
+        private static bool Running(string arguments)
+        {
+            foreach (string folder in System.IO.Directory.GetDirectories("/proc"))
+            {
+                try
+                {
+                    if (System.IO.File.ReadAllText(folder + "/cmdline").Replace('\0', ' ').Contains(" " + arguments + " ")) return true;
+                }
+                catch { /* not a process, or it has ended */ }
+            }
+            return false;
         }
 
         [Fact]
@@ -121,6 +146,50 @@ namespace JaldaZo.RemoteLauncher.Tests
             finally
             {
                 launcher.Kill();
+            }
+        }
+
+        [Fact]
+        public void SecondLaunchWithNewCodeEndsRunningCopyAndRestartsWithCodeAndCustomer()
+        {
+            Process launcher = StartProcess("mono", "\"" + typeof(MainForm).Assembly.Location + "\" --code=Old0Code1Old2Code3Old4");
+            for (int i = 0; i < 100 && !(System.IO.File.Exists(PidPath) && System.IO.File.ReadAllText(PidPath) == launcher.Id.ToString()); i++)
+            {
+                Thread.Sleep(100);
+            }
+            string customer = Base64Url("北辰医院");
+            // The program restarted here is the test host, which ends at once on these arguments.
+            bool restarted = false;
+            Thread watcher = new Thread(delegate ()
+            {
+                for (Stopwatch watch = Stopwatch.StartNew(); !restarted && watch.ElapsedMilliseconds < 20000; )
+                {
+                    restarted = Running("--code=New9Code8New7Code6New5 --customer=" + customer);
+                }
+            });
+            watcher.Start();
+            RunSecondLaunch("--code=New9Code8New7Code6New5", "--customer=" + customer);
+            watcher.Join();
+            Assert.True(launcher.HasExited);
+            Assert.True(restarted);
+        }
+
+        [Theory]
+        [InlineData("--code=bad", false)]
+        [InlineData("--code=New9Code8New7Code6New5", true)]
+        public void SecondLaunchLeavesRecordedProcessRunning(string codeArgument, bool staleRecord)
+        {
+            Process sleeping = Process.Start("sleep", "60");
+            try
+            {
+                System.IO.File.WriteAllText(PidPath, sleeping.Id.ToString());
+                if (staleRecord) System.IO.File.SetLastWriteTime(PidPath, DateTime.Now.AddHours(-1));
+                RunSecondLaunch(codeArgument);
+                Assert.False(sleeping.HasExited);
+            }
+            finally
+            {
+                sleeping.Kill();
             }
         }
     }
