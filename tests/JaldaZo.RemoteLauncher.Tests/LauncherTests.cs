@@ -172,6 +172,10 @@ namespace JaldaZo.RemoteLauncher.Tests
             watcher.Join();
             Assert.True(launcher.HasExited);
             Assert.True(restarted);
+            // The restarted copy must find the single-instance mutex free.
+            bool created;
+            new Mutex(false, @"Local\JaldaZoRemoteLauncher", out created).Close();
+            Assert.True(created);
         }
 
         [Theory]
